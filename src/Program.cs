@@ -17,7 +17,7 @@ namespace Updater
                 return;
             }
 
-            foreach (InternetExplorer window in (ShellWindows)Activator.CreateInstance(Marshal.GetTypeFromCLSID(new Guid("9BA05972-F6A8-11CF-A442-00A0C90A8F39"))))
+            foreach (InternetExplorer window in new ShellWindows())
             {
                 if (Path.GetFileNameWithoutExtension(window.FullName).ToLower().Equals("explorer") &&
                     window.LocationURL.Contains(Directory.GetCurrentDirectory().Replace('\\', '/')))
@@ -39,8 +39,8 @@ namespace Updater
                 // NOP
             }
 
-            WaitForFile(Directory.GetCurrentDirectory() + "\\YouBit.exe");
-            File.Delete(Directory.GetCurrentDirectory() + "\\YouBit.exe");
+            WaitForFile(Path.Combine(Directory.GetCurrentDirectory(), "YouBit.exe"));
+            File.Delete(Path.Combine(Directory.GetCurrentDirectory(), "YouBit.exe"));
 
             using (var archive = ZipFile.OpenRead(zipPath))
             {
@@ -60,7 +60,7 @@ namespace Updater
             var process = new Process();
             var startInfo = new ProcessStartInfo
             {
-                FileName = Directory.GetCurrentDirectory() + "\\YouBit.exe",
+                FileName = Path.Combine(Directory.GetCurrentDirectory(), "YouBit.exe"),
                 UseShellExecute = false
             };
             process.StartInfo = startInfo;
