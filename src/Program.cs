@@ -79,6 +79,10 @@ namespace Updater
                         break;
                     }
                 }
+                catch (FileNotFoundException)
+                {
+                    return false;
+                }
                 catch (Exception)
                 {
                     Thread.Sleep(500);

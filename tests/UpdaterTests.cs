@@ -4,6 +4,7 @@ using System.IO;
 using System.IO.Compression;
 using System.Reflection;
 using System.Threading;
+using System.Threading.Tasks;
 using SHDocVw;
 using Xunit;
 
@@ -11,11 +12,14 @@ namespace Updater.Tests
 {
     public class UpdaterTests
     {
-        // runs the updater in dir, which holds an old YouBit.exe and a YouBit.zip with the new one, and checks the update
-        static void Update(string dir, params string[] args)
+        // runs the updater in dir, which holds a YouBit.zip with the new YouBit.exe and, if oldExe, the old one, and checks the update
+        static void Update(string dir, bool oldExe, params string[] args)
         {
             Directory.SetCurrentDirectory(dir);
-            File.WriteAllText("YouBit.exe", "old");
+            if (oldExe)
+            {
+                File.WriteAllText("YouBit.exe", "old");
+            }
             const string newExe = "#!/bin/sh\ntouch ran\n";
             using (var zip = ZipFile.Open("YouBit.zip", ZipArchiveMode.Create))
             {
@@ -28,9 +32,9 @@ namespace Updater.Tests
                 zip.CreateEntry("other.txt");
             }
 
-            typeof(ShellWindows).Assembly.GetType("Updater.Program")
+            Assert.True(Task.Run(() => typeof(ShellWindows).Assembly.GetType("Updater.Program")
                 .GetMethod("Main", BindingFlags.NonPublic | BindingFlags.Static)
-                .Invoke(null, new object[] { args });
+                .Invoke(null, new object[] { args })).Wait(10000));
 
             Assert.Equal(newExe, File.ReadAllText("YouBit.exe"));
             Assert.False(File.Exists("other.txt"));
@@ -49,16 +53,16 @@ namespace Updater.Tests
             ShellWindows.Windows.AddRange(new[] { onFolder, elsewhere, otherProgram });
             var sleep = Process.Start("sleep", "1");
 
-            Update(dir, sleep.Id.ToString());
+            Update(dir, true, sleep.Id.ToString());
 
             Assert.Equal(new[] { elsewhere, otherProgram }, ShellWindows.Windows);
             Assert.True(sleep.HasExited);
         }
 
         [Fact]
-        public void UpdatesWithoutProcessId()
+        public void UpdatesWithoutProcessIdOrOldExe()
         {
-            Update(Directory.CreateTempSubdirectory().FullName);
+            Update(Directory.CreateTempSubdirectory().FullName, false);
         }
     }
 }
