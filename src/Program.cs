@@ -57,12 +57,11 @@ namespace Updater
             File.Delete(zipPath);
 
             var process = new Process();
-            var startInfo = new ProcessStartInfo
+            process.StartInfo = new ProcessStartInfo
             {
                 FileName = Path.Combine(Directory.GetCurrentDirectory(), "YouBit.exe"),
                 UseShellExecute = false
             };
-            process.StartInfo = startInfo;
             process.Start();
         }
         
